@@ -537,24 +537,23 @@ namespace ZalmeLio
                 news.AppendText(problem);
                 return;
             }
-            using (Font head = new Font("Segoe UI", 12f, FontStyle.Bold))
-            using (Font date = new Font("Segoe UI", 8.5f))
-            using (Font body = new Font("Segoe UI", 10f))
+            // The fonts stay alive: the RichTextBox keeps them for its later paints.
+            Font head = new Font("Segoe UI", 12f, FontStyle.Bold);
+            Font date = new Font("Segoe UI", 8.5f);
+            Font body = new Font("Segoe UI", 10f);
+            foreach (string[] it in items)
             {
-                foreach (string[] it in items)
-                {
-                    // The selection font and colour must be set before each AppendText, or the new
-                    // text takes the previous style.
-                    news.SelectionFont = head;
-                    news.SelectionColor = Colors.Accent2;
-                    news.AppendText(it[0] + "\n");
-                    news.SelectionFont = date;
-                    news.SelectionColor = Colors.Mute;
-                    news.AppendText(it[1] + "\n");
-                    news.SelectionFont = body;
-                    news.SelectionColor = Colors.Text;
-                    news.AppendText(it[2] + "\n\n");
-                }
+                // The selection font and colour must be set before each AppendText, or the new
+                // text takes the previous style.
+                news.SelectionFont = head;
+                news.SelectionColor = Colors.Accent2;
+                news.AppendText(it[0] + "\n");
+                news.SelectionFont = date;
+                news.SelectionColor = Colors.Mute;
+                news.AppendText(it[1] + "\n");
+                news.SelectionFont = body;
+                news.SelectionColor = Colors.Text;
+                news.AppendText(it[2] + "\n\n");
             }
             // Jump back to the top so the newest item shows first, not the end of the text.
             news.SelectionStart = 0;
