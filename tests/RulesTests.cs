@@ -20,7 +20,7 @@ namespace ZalmeLio.Tests
         [Fact]
         public void SettingsLoadAndSave()
         {
-            string dir = Temp.Dir();
+            string dir = Stand.Dir();
             string file = Path.Combine(dir, "launcher.json");
             Settings s = Settings.Load(file);
             Assert.False(s.Exists);
@@ -39,23 +39,13 @@ namespace ZalmeLio.Tests
         [Fact]
         public void SettingsFolders()
         {
-            string dir = Temp.Dir();
+            string dir = Stand.Dir();
             Assert.Equal(Path.Combine(dir, "ZalmeLio"), Settings.ZalmeLioIn(dir + "/"));
             Assert.Equal(Path.Combine(dir, "ZalmeLio"), Settings.ZalmeLioIn(Path.Combine(dir, "ZalmeLio")));
             Assert.Null(Settings.Problem(Path.Combine(dir, "game")));
             string file = Path.Combine(dir, "a-file");
             File.WriteAllText(file, "");
             Assert.Equal("Windows will not let the launcher write there. Pick another folder.", Settings.Problem(Path.Combine(file, "game")));
-        }
-    }
-
-    static class Temp
-    {
-        public static string Dir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "velretix-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
         }
     }
 }
