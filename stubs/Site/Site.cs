@@ -104,11 +104,11 @@ namespace ZalmeLio.Stubs
 
         static byte[] Part(string file, int n)
         {
-            byte[] all = File.ReadAllBytes(file);
-            int start = Math.Min(all.Length, n * PartSize);
-            byte[] part = new byte[Math.Min(PartSize, all.Length - start)];
-            Array.Copy(all, start, part, 0, part.Length);
-            return part;
+            using (BinaryReader r = new BinaryReader(File.OpenRead(file)))
+            {
+                r.BaseStream.Seek((long)n * PartSize, SeekOrigin.Begin);
+                return r.ReadBytes(PartSize);
+            }
         }
     }
 }
