@@ -179,6 +179,7 @@ namespace ZalmeLio {
                     try {
                         // An existing file at the destination is replaced, not kept.
                         if (File.Exists(to)) File.Delete(to);
+                        Directory.CreateDirectory(Path.GetDirectoryName(to));
                         File.Move(from, to);
                     } catch {
                         throw new Exception("Could not move " + name + ". Close ZalmeLio, then try again.");
@@ -333,6 +334,7 @@ namespace ZalmeLio {
             // FileMode.Create truncates any '.download' left from an earlier attempt, and the
             // parts are appended in manifest order to rebuild one file.
             string partial = target + ".download";
+            Directory.CreateDirectory(Path.GetDirectoryName(partial));
             using (FileStream outp = new FileStream(partial, FileMode.Create, FileAccess.Write))
                 foreach (object o in (object[])file["parts"])
                     done = DownloadTo(opt.Site + "/" + Convert.ToString(o), outp, done, total);

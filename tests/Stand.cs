@@ -19,7 +19,7 @@ namespace ZalmeLio.Tests
             return d;
         }
 
-        // A site publishing the stand-in game and a data file of three parts.
+        // A site publishing the stand-in game, a data file of three parts and a map in a subfolder.
         public static Site Site(string version)
         {
             string folder = Dir();
@@ -27,6 +27,8 @@ namespace ZalmeLio.Tests
             byte[] data = new byte[2500000];
             new Random(7).NextBytes(data);
             File.WriteAllBytes(Path.Combine(folder, "data.pak"), data);
+            Directory.CreateDirectory(Path.Combine(folder, "maps"));
+            File.WriteAllText(Path.Combine(folder, "maps", "one.map"), "map");
             return new Site(FreePort(), folder, version, null);
         }
 

@@ -21,6 +21,7 @@ namespace ZalmeLio.Tests
             u.Run();
             Assert.True(u.Installed());
             Assert.Equal(File.ReadAllBytes(Path.Combine(site.Folder, "data.pak")), File.ReadAllBytes(Path.Combine(game, "data.pak")));
+            Assert.Equal("map", File.ReadAllText(Path.Combine(game, "maps", "one.map")));
             Assert.Equal("1.0", u.LocalVersion());
             Assert.Equal("Updated.", said[said.Count - 1]);
 
@@ -64,6 +65,7 @@ namespace ZalmeLio.Tests
             u.MoveTo(moved);
             Assert.False(File.Exists(Path.Combine(game, "data.pak")));
             Assert.True(File.Exists(Path.Combine(moved, "data.pak")));
+            Assert.True(File.Exists(Path.Combine(moved, "maps", "one.map")));
             Assert.Equal("1.0", Stand.Updater(site.Url, moved).LocalVersion());
 
             File.WriteAllText(Path.Combine(moved, "installed.json"), "{\"files\":{\"../evil\":{}}}");

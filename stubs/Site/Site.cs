@@ -1,8 +1,8 @@
 // Stand-in for the game's website, which these machines cannot reach. It publishes a folder of
 // game files the way the launcher reads them: {site}/client/manifest.json (version, pushed, each
-// file's name, size, sha256 and parts of about 1 MiB, and optionally a launcher file), the parts
-// themselves, and {site}/news.json from the news.json beside this program. Everything is computed
-// from the files at each request.
+// file's name, with '/' below subfolders, its size, sha256 and parts of about 1 MiB, and optionally
+// a launcher file), the parts themselves, and {site}/news.json from the news.json beside this
+// program. Everything is computed from the files at each request.
 //   ZalmeLioSite.exe PORT FOLDER [VERSION] [LAUNCHER]   serves http://127.0.0.1:PORT/zalmelio
 using System;
 using System.Collections.Generic;
@@ -56,7 +56,7 @@ namespace ZalmeLio.Stubs
             {
                 if (path == "/client/manifest.json") Send(c, Encoding.UTF8.GetBytes(Manifest()));
                 else if (path == "/news.json") Send(c, File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "news.json")));
-                else if (path == "/client/part") Send(c, Part(Path.Combine(Folder, Path.GetFileName(c.Request.QueryString["file"])), n));
+                else if (path == "/client/part") Send(c, Part(Listed(c.Request.QueryString["file"]), n));
                 else if (path == "/client/launcher" && Launcher != null) Send(c, Part(Launcher, n));
                 else { c.Response.StatusCode = 404; c.Response.Close(); }
             }
@@ -76,9 +76,9 @@ namespace ZalmeLio.Stubs
             m["version"] = Version;
             m["pushed"] = DateTime.Today.ToString("yyyy-MM-dd");
             List<object> files = new List<object>();
-            foreach (string f in Directory.GetFiles(Folder))
+            foreach (string f in Directory.GetFiles(Folder, "*", SearchOption.AllDirectories))
             {
-                string name = Path.GetFileName(f);
+                string name = f.Substring(Folder.Length + 1).Replace('\\', '/');
                 Dictionary<string, object> d = Entry(f, "client/part?file=" + Uri.EscapeDataString(name) + "&n=");
                 d["name"] = name;
                 d["size"] = new FileInfo(f).Length;
@@ -87,6 +87,14 @@ namespace ZalmeLio.Stubs
             m["files"] = files;
             if (Launcher != null) m["launcher"] = Entry(Launcher, "client/launcher?n=");
             return new JavaScriptSerializer().Serialize(m);
+        }
+
+        // A published file, by its name in the manifest; nothing outside the folder is served.
+        string Listed(string name)
+        {
+            string f = Path.GetFullPath(Path.Combine(Folder, name));
+            if (!f.StartsWith(Folder + Path.DirectorySeparatorChar)) throw new FileNotFoundException(name);
+            return f;
         }
 
         // The sha256 of a file and the addresses of its parts.
