@@ -331,7 +331,7 @@ namespace ZalmeLio
                     {
                         // A failed periodic check does not overwrite a state that already allows
                         // play. It only unlocks Play when nothing else has.
-                        if (!ready) Finish("Could not reach the ZalmeLio website. You can still play.", true);
+                        if (!play.Enabled) Finish("Could not reach the ZalmeLio website. You can still play.", true);
                         return;
                     }
                     // Any difference counts as new. Versions are compared as plain strings, with

@@ -406,7 +406,9 @@ namespace ZalmeLio {
         static string[] QuotedArgs() {
             string[] a = Environment.GetCommandLineArgs();
             List<string> r = new List<string>();
-            for (int i = 1; i < a.Length; i++) r.Add("\"" + a[i] + "\"");
+            // Backslashes before the closing quote are doubled, so "D:\Games\" does not escape it.
+            for (int i = 1; i < a.Length; i++)
+                r.Add("\"" + a[i] + new string('\\', a[i].Length - a[i].TrimEnd('\\').Length) + "\"");
             return r.ToArray();
         }
 
