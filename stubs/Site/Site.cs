@@ -41,7 +41,7 @@ namespace ZalmeLio.Stubs
 
         static void Main(string[] args)
         {
-            Site s = new Site(int.Parse(args[0]), Path.GetFullPath(args[1]),
+            Site s = new Site(int.Parse(args[0]), Path.GetFullPath(args[1]).TrimEnd('/', '\\'),
                 args.Length > 2 ? args[2] : "1.0", args.Length > 3 ? Path.GetFullPath(args[3]) : null);
             Console.WriteLine("Serving " + s.Url + " from " + s.Folder);
             Thread.Sleep(Timeout.Infinite);
