@@ -13,8 +13,6 @@ namespace ZalmeLio
 {
     internal static class Program
     {
-        private static Action<string> output;
-
         [STAThread]
         private static int Main(string[] args)
         {
@@ -33,9 +31,9 @@ namespace ZalmeLio
                 // Update failure returns exit code 1; success prints version and news and returns
                 // 0.
                 try { u.Run(); } catch (Exception ex) { Console.WriteLine("FAILED: " + ex.Message); return 1; }
-                string rawDebug;
-                List<string[]> items = LauncherForm.ReadNews(opt.Site, out rawDebug);
-                Console.WriteLine(rawDebug != null ? ("News: " + rawDebug)
+                string problem;
+                List<string[]> items = LauncherForm.ReadNews(opt.Site, out problem);
+                Console.WriteLine(problem != null ? ("News: " + problem)
                     : ("News: " + items.Count + " items, first: " + (items.Count > 0 ? items[0][0] : "")));
                 Console.WriteLine("RESULT: version " + u.Version + " in " + u.GameDir);
                 return 0;
@@ -101,7 +99,7 @@ namespace ZalmeLio
         {
             LauncherForm host = new LauncherForm(opt, st);
             Form f = opt.Page == "install" ? (Form)new InstallForm(Settings.DefaultGameDir(), LauncherForm.PixelFamily())
-                                           : (Form)new SettingsForm(host, st, st.GameDir.Length > 0 ? st.GameDir : Settings.DefaultGameDir());
+                                           : new SettingsForm(host, st, st.GameDir.Length > 0 ? st.GameDir : Settings.DefaultGameDir());
             // Placed at -20000,-20000 and kept off the taskbar so the render never shows on screen
             // while still being laid out and painted.
             f.StartPosition = FormStartPosition.Manual; f.Location = new Point(-20000, -20000); f.ShowInTaskbar = false;
