@@ -475,7 +475,7 @@ namespace ZalmeLio
 
         private void StartGame()
         {
-            string exe = Path.Combine(updater.GameDir, "ZalmeLio.exe");
+            string exe = Path.Combine(updater.GameDir, Updater.GameExe);
             if (!File.Exists(exe)) return;
             ProcessStartInfo psi = new ProcessStartInfo(exe);
             psi.WorkingDirectory = updater.GameDir;
