@@ -25,7 +25,7 @@ namespace ZalmeLio.Stubs
         public Site(int port, string folder, string version, string launcher)
         {
             Url = "http://127.0.0.1:" + port + "/zalmelio";
-            Folder = folder; Version = version; Launcher = launcher;
+            Folder = Path.GetFullPath(folder).TrimEnd('/', '\\'); Version = version; Launcher = launcher;
             listener.Prefixes.Add(Url + "/");
             listener.Start();
             Thread t = new Thread(delegate()
@@ -41,7 +41,7 @@ namespace ZalmeLio.Stubs
 
         static void Main(string[] args)
         {
-            Site s = new Site(int.Parse(args[0]), Path.GetFullPath(args[1]).TrimEnd('/', '\\'),
+            Site s = new Site(int.Parse(args[0]), args[1],
                 args.Length > 2 ? args[2] : "1.0", args.Length > 3 ? Path.GetFullPath(args[3]) : null);
             Console.WriteLine("Serving " + s.Url + " from " + s.Folder);
             Thread.Sleep(Timeout.Infinite);
